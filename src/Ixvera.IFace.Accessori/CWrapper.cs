@@ -3,8 +3,18 @@ using System.Runtime.InteropServices;
 
 namespace Ixvera.IFace.Accessori
 {
+    internal static class TargetCommLibType
+    {
+        internal const int COMM_LIB_TYPE__LOCAL = 2;
+    }
+
     class CWrapper
     {
+        internal static class CircularRefType
+        {
+            internal const int Strong = 2;
+        }
+
         [DllImport("accessori.common.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr accessori_string__construct(IntPtr handle);
 

@@ -4,50 +4,6 @@ namespace Ixvera.IFace.Accessori
     using System.Collections.Generic;
     using Ixvera.Proglibs.Dus;
     using IFace;
-    using ServiceControl;
-
-    internal struct ISessionDelegates
-    {
-        private ISession_ConnectServiceControlDelegate ConnectServiceControl;
-        private ISession_DisconnectServiceControlDelegate DisconnectServiceControl;
-        private ISession_OpenPortDelegate OpenPort;
-        private ISession_ClosePortDelegate ClosePort;
-        private ISession_EngineConnectionAvailableDelegate EngineConnectionAvailable;
-        private ISession_SetEpcDelegate SetEpc;
-        private ISession_ResetEpcDelegate ResetEpc;
-        private ISession_DisconnectSequenceStartingDelegate DisconnectSequenceStarting;
-        private ISession_GetPortDelegate GetPort;
-        private ISession_SubscribeDelegate Subscribe;
-        private ISession_UnsubscribeDelegate Unsubscribe;
-        private ISession_CloseDelegate Close;
-
-        internal ISessionDelegates(ISession_ConnectServiceControlDelegate connectServiceControl,
-                                   ISession_DisconnectServiceControlDelegate disconnectServiceControl,
-                                   ISession_OpenPortDelegate openPort,
-                                   ISession_ClosePortDelegate closePort,
-                                   ISession_EngineConnectionAvailableDelegate engineConnectionAvailable,
-                                   ISession_SetEpcDelegate setEpc,
-                                   ISession_ResetEpcDelegate resetEpc,
-                                   ISession_DisconnectSequenceStartingDelegate disconnectSequenceStarting,
-                                   ISession_GetPortDelegate getPort,
-                                   ISession_SubscribeDelegate subscribe,
-                                   ISession_UnsubscribeDelegate unsubscribe,
-                                   ISession_CloseDelegate close)
-        {
-            this.ConnectServiceControl = connectServiceControl;
-            this.DisconnectServiceControl = disconnectServiceControl;
-            this.OpenPort = openPort;
-            this.ClosePort = closePort;
-            this.EngineConnectionAvailable = engineConnectionAvailable;
-            this.SetEpc = setEpc;
-            this.ResetEpc = resetEpc;
-            this.DisconnectSequenceStarting = disconnectSequenceStarting;
-            this.GetPort = getPort;
-            this.Subscribe = subscribe;
-            this.Unsubscribe = unsubscribe;
-            this.Close = close;
-        }
-    }
 
     /// <summary>
     /// Port proxy class (C#) for Port
