@@ -26,8 +26,8 @@ struct handle {
     void *methods;         /* copy of the method table, in the field order of the C# IXDelegates struct */
 };
 
+/* An array of ints with one reference, which __remove_ref releases. */
 typedef struct data {
-    int refs;
     int length;
     int values[];
 } data;
@@ -208,15 +208,13 @@ void accessori_string__destruct(char *value)
 data *accessori_data__construct(int length)
 {
     data *d = calloc(1, sizeof *d + length * sizeof(int));
-    d->refs = 1;
     d->length = length;
     return d;
 }
 
 void accessori_data__remove_ref(data *d)
 {
-    if (d && __atomic_sub_fetch(&d->refs, 1, __ATOMIC_SEQ_CST) == 0)
-        free(d);
+    free(d);
 }
 
 int accessori_data__get_length(data *d) { return d->length; }
