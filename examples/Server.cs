@@ -199,7 +199,7 @@ namespace Ixvera.IFace.Accessori.Example
         public Data GetOctetStringParameter(int parameterId, out int parameterSize)
         {
             parameterSize = parameters.TryGetValue(parameterId, out var parameter) ? parameter.Size : 0;
-            return Get<Data>(parameterId) ?? new Data();
+            return Get<Data>(parameterId);
         }
 
         public bool IsNullParameter(int parameterId)

@@ -118,6 +118,9 @@ namespace Ixvera.IFace.Accessori.Tests
                 command.SetStringParameter(Parameter.Text, null);
                 Assert.True(command.IsNullParameter(Parameter.Text));
                 Assert.Null(command.GetStringParameter(Parameter.Text));
+                command.SetOctetStringParameter(Parameter.Octets, 0, null);
+                Assert.True(command.IsNullParameter(Parameter.Octets));
+                Assert.Null(command.GetOctetStringParameter(Parameter.Octets, out size));
             }
         }
 

@@ -88,6 +88,11 @@ namespace Ixvera.IFace.Accessori
 
         public static IntPtr Convert_Data_TO_accessori_data_h(Data value)
         {
+            if (value == null)
+            {
+                return IntPtr.Zero;
+            }
+
             IntPtr TheReturnValue = CWrapper.accessori_data__construct((int)value.Count);
 
             int TheCounter = 0;
@@ -103,6 +108,11 @@ namespace Ixvera.IFace.Accessori
 
         public static Data Convert_accessori_data_h_TO_Data(IntPtr value)
         {
+            if (value == IntPtr.Zero)
+            {
+                return null;
+            }
+
             int count = CWrapper.accessori_data__get_length(value);
             Data TheReturnValue = new Data(count);
             for (int i=0; i<count; i++)
