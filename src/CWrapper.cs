@@ -10,11 +10,6 @@ namespace Ixvera.IFace.Accessori
 
     class CWrapper
     {
-        internal static class CircularRefType
-        {
-            internal const int Strong = 2;
-        }
-
         [DllImport("accessori.common.dll", CallingConvention = CallingConvention.Cdecl)]
         internal static extern IntPtr accessori_string__construct(IntPtr handle);
 

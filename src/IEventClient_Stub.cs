@@ -37,7 +37,7 @@ namespace Ixvera.IFace.Accessori
 						mIEventClientId += 1;
 						mReferences[newIdRef] = serverInstance;
 					}
-					IntPtr newHandle = CWrapper.accessori_event_client__construct(callbackDelegates, new IntPtr(newIdRef), CWrapper.CircularRefType.Strong, onReleaseDelegate);
+					IntPtr newHandle = CWrapper.accessori_event_client__construct(callbackDelegates, new IntPtr(newIdRef), TargetCommLibType.COMM_LIB_TYPE__LOCAL, onReleaseDelegate);
 					mStubs[serverInstance] = newHandle;
 					return newHandle;
 				}
@@ -52,7 +52,7 @@ namespace Ixvera.IFace.Accessori
 			IEventClient retInstance = null;
 			lock (mReferences)
 			{
-				if (CWrapper.accessori_event_client__is_local(serverInstance, CWrapper.CircularRefType.Strong) != 0)
+				if (CWrapper.accessori_event_client__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
 				{
 					retInstance = mReferences[CWrapper.accessori_event_client__data(serverInstance).ToInt32()];
 				}

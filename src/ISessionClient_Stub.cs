@@ -49,7 +49,7 @@ namespace Ixvera
                             stubInstance = CWrapper.accessori_session_client__construct(
                                 callbackDelegates, 
                                 (IntPtr)instance, 
-                                2, 
+                                TargetCommLibType.COMM_LIB_TYPE__LOCAL, 
                                 onReleaseDelegate);
 
                             mStubs[serverInstance] = stubInstance;
@@ -65,7 +65,7 @@ namespace Ixvera
                     ISessionClient serverIns = null;
                     lock (mReferences)
                     {
-                        if (CWrapper.accessori_session_client__is_local(serverInstance, 2) != 0)
+                        if (CWrapper.accessori_session_client__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                         {
                             int instance = ((IntPtr)CWrapper.accessori_session_client__data(serverInstance)).ToInt32();
                             serverIns = mReferences[instance];

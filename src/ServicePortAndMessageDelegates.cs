@@ -216,7 +216,7 @@ namespace Ixvera.IFace.Accessori
                         id = PortStub.mIPortId++;
                         PortStub.mReferences[id] = serverInstance;
                     }
-                    handle = CWrapper.accessori_port__construct(callbackDelegates, new IntPtr(id), 2,
+                    handle = CWrapper.accessori_port__construct(callbackDelegates, new IntPtr(id), TargetCommLibType.COMM_LIB_TYPE__LOCAL,
                                                       onReleaseDelegate);
                     PortStub.mStubs[serverInstance] = handle;
                 }
@@ -229,7 +229,7 @@ namespace Ixvera.IFace.Accessori
             IPort reference = null;
             lock (PortStub.mReferences)
             {
-                if (CWrapper.accessori_port__is_local(serverInstance, 2) != 0)
+                if (CWrapper.accessori_port__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                 {
                     IntPtr data = CWrapper.accessori_port__data(serverInstance);
                     reference = PortStub.mReferences[data.ToInt32()];
@@ -628,7 +628,7 @@ namespace Ixvera.IFace.Accessori
                         id = MessageStub.mIMessageId++;
                         MessageStub.mReferences[id] = serverInstance;
                     }
-                    handle = CWrapper.accessori_message__construct(callbackDelegates, new IntPtr(id), 2,
+                    handle = CWrapper.accessori_message__construct(callbackDelegates, new IntPtr(id), TargetCommLibType.COMM_LIB_TYPE__LOCAL,
                                                       onReleaseDelegate);
                     MessageStub.mStubs[serverInstance] = handle;
                 }
@@ -641,7 +641,7 @@ namespace Ixvera.IFace.Accessori
             IMessage reference = null;
             lock (MessageStub.mReferences)
             {
-                if (CWrapper.accessori_message__is_local(serverInstance, 2) != 0)
+                if (CWrapper.accessori_message__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                 {
                     IntPtr data = CWrapper.accessori_message__data(serverInstance);
                     reference = MessageStub.mReferences[data.ToInt32()];
