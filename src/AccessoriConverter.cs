@@ -93,7 +93,7 @@ namespace Ixvera.IFace.Accessori
                 return IntPtr.Zero;
             }
 
-            IntPtr TheReturnValue = CWrapper.accessori_data__construct((int)value.Count);
+            IntPtr TheReturnValue = CWrapper.accessori_data__construct(value.Count);
 
             int TheCounter = 0;
             foreach (int TheValue in value)

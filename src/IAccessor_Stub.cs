@@ -66,7 +66,7 @@ namespace Ixvera.IFace.Accessori
             {
                 if (CWrapper.accessori_accessor__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                 {
-                    TheReturnValue = mReferences[((IntPtr)CWrapper.accessori_accessor__data(serverInstance)).ToInt32()];
+                    TheReturnValue = mReferences[CWrapper.accessori_accessor__data(serverInstance).ToInt32()];
                 }
             }
             return TheReturnValue;

@@ -15,7 +15,7 @@ namespace Ixvera
                 private static Dictionary<int, IMessageResult> mReferences = new Dictionary<int, IMessageResult>();
                 private static Dictionary<IMessageResult, IntPtr> mStubs = new Dictionary<IMessageResult, IntPtr>();
 
-                private static IntPtr mHandle = (IntPtr)0;
+                private static IntPtr mHandle = IntPtr.Zero;
                 private static IMessageResult_OnReleaseDelegate onReleaseDelegate = new IMessageResult_OnReleaseDelegate(OnRelease);
                 private static IMessageResultDelegates callbackDelegates = new IMessageResultDelegates(
                     new IMessageResult_ReplyReceivedDelegate(ReplyReceived),
@@ -67,7 +67,7 @@ namespace Ixvera
                     {
                         if (CWrapper.accessori_message_result__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                         {
-                            int instance = ((IntPtr)CWrapper.accessori_message_result__data(serverInstance)).ToInt32();
+                            int instance = CWrapper.accessori_message_result__data(serverInstance).ToInt32();
                             serverIns = mReferences[instance];
                         }
 
@@ -85,7 +85,7 @@ namespace Ixvera
                 internal static void OnRelease(IntPtr serverInstance)
                 {
                     IntPtr dataPtr = CWrapper.accessori_message_result__data(serverInstance);
-                    int instance = ((IntPtr)dataPtr).ToInt32();
+                    int instance = dataPtr.ToInt32();
 
                     IMessageResult csharpInstance;
 
@@ -107,9 +107,7 @@ namespace Ixvera
                 internal static void ReplyReceived(IntPtr instance, IntPtr reply)
                 {
                     IMessageResult serverIns = GetObjFromHandle(instance);
-                    Ixvera.IFace.Accessori.IMessage param1;
-                    param1 = AccessoriConverter.Convert_accessori_message_h_TO_IMessage(reply);
-                    serverIns.ReplyReceived(param1);
+                    serverIns.ReplyReceived(AccessoriConverter.Convert_accessori_message_h_TO_IMessage(reply));
                 }
 
                 internal static void MessageFailed(IntPtr instance)

@@ -13,7 +13,7 @@ namespace Ixvera
                 private static Dictionary<int, ISessionClient> mReferences = new Dictionary<int, ISessionClient>();
                 private static Dictionary<ISessionClient, IntPtr> mStubs = new Dictionary<ISessionClient, IntPtr>();
 
-                private static IntPtr mHandle = (IntPtr)0;
+                private static IntPtr mHandle = IntPtr.Zero;
                 private static ISessionClient_OnReleaseDelegate onReleaseDelegate = new ISessionClient_OnReleaseDelegate(OnRelease);
                 private static ISessionClientDelegates callbackDelegates = new ISessionClientDelegates(
                     new ISessionClient_ConnectedDelegate(Connected),
@@ -67,7 +67,7 @@ namespace Ixvera
                     {
                         if (CWrapper.accessori_session_client__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                         {
-                            int instance = ((IntPtr)CWrapper.accessori_session_client__data(serverInstance)).ToInt32();
+                            int instance = CWrapper.accessori_session_client__data(serverInstance).ToInt32();
                             serverIns = mReferences[instance];
                         }
 
@@ -85,7 +85,7 @@ namespace Ixvera
                 internal static void OnRelease(IntPtr serverInstance)
                 {
                     IntPtr dataPtr = CWrapper.accessori_session_client__data(serverInstance);
-                    int instance = ((IntPtr)dataPtr).ToInt32();
+                    int instance = dataPtr.ToInt32();
 
                     ISessionClient csharpInstance;
 
@@ -112,17 +112,13 @@ namespace Ixvera
                 internal static void PrepareForDisconnect(IntPtr instance, IntPtr disconnectMonitor)
                 {
                     ISessionClient serverIns = GetObjFromHandle(instance);
-                    IMonitor param1;
-                    param1 = AccessoriConverter.Convert_accessori_monitor_h_TO_IMonitor(disconnectMonitor);
-                    serverIns.PrepareForDisconnect(param1);
+                    serverIns.PrepareForDisconnect(AccessoriConverter.Convert_accessori_monitor_h_TO_IMonitor(disconnectMonitor));
                 }
 
                 internal static void PrepareForSynchronization(IntPtr instance, IntPtr synchronizeMonitor)
                 {
                     ISessionClient serverIns = GetObjFromHandle(instance);
-                    IMonitor param1;
-                    param1 = AccessoriConverter.Convert_accessori_monitor_h_TO_IMonitor(synchronizeMonitor);
-                    serverIns.PrepareForSynchronization(param1);
+                    serverIns.PrepareForSynchronization(AccessoriConverter.Convert_accessori_monitor_h_TO_IMonitor(synchronizeMonitor));
                 }
             }
 

@@ -99,7 +99,7 @@ namespace Ixvera.IFace.Accessori
             {
                 if (CWrapper.accessori_session__is_local(serverInstance, TargetCommLibType.COMM_LIB_TYPE__LOCAL) != 0)
                 {
-                    TheReturnValue = mReferences[((IntPtr)CWrapper.accessori_session__data(serverInstance)).ToInt32()];
+                    TheReturnValue = mReferences[CWrapper.accessori_session__data(serverInstance).ToInt32()];
                 }
             }
             return TheReturnValue;

@@ -3,7 +3,6 @@ namespace Ixvera.IFace.Accessori
     using System;
     using System.Collections.Generic;
     using Ixvera.Proglibs.Dus;
-    using IFace;
 
     /// <summary>
     /// Port proxy class (C#) for Port
