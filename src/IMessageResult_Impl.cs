@@ -73,9 +73,9 @@ namespace Ixvera
 
                 public void ReplyReceived( Ixvera.IFace.Accessori.IMessage reply)
                 {
-                    IntPtr ptr1 = AccessoriConverter.Convert_IMessage_TO_accessori_message_h(reply);
-                    CWrapper.accessori_message_result_reply_received(mHandle, ptr1);
-                    CWrapper.accessori_message__remove_ref(ptr1);
+                    IntPtr replyMarshal = AccessoriConverter.Convert_IMessage_TO_accessori_message_h(reply);
+                    CWrapper.accessori_message_result_reply_received(mHandle, replyMarshal);
+                    CWrapper.accessori_message__remove_ref(replyMarshal);
                 }
 
                 public void MessageFailed()
@@ -137,10 +137,10 @@ namespace Ixvera
                 internal static IntPtr GetHandle(IMessageResult instance)
                 {
                     IntPtr ptr = IntPtr.Zero;
-                    MessageResultProxy mColprox = instance as MessageResultProxy;
-                    if (mColprox != null)
+                    MessageResultProxy proxy = instance as MessageResultProxy;
+                    if (proxy != null)
                     {
-                        ptr = mColprox.mHandle;
+                        ptr = proxy.mHandle;
                         CWrapper.accessori_message_result__add_ref(ptr);
                     }
                     return ptr;
